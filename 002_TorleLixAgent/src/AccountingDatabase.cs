@@ -677,7 +677,7 @@ IF NOT EXISTS
         /// kind is an OBJECT_ID type code ("U", "V", "P"), and the name is always looked up under
         /// dbo.
         /// </summary>
-        private static async Task<bool> ObjectExistsAsync(SqlConnection connection, string name, string kind)
+        internal static async Task<bool> ObjectExistsAsync(SqlConnection connection, string name, string kind)
         {
             using (var command = new SqlCommand("SELECT CASE WHEN OBJECT_ID(@name, @kind) IS NULL THEN 0 ELSE 1 END", connection))
             {
