@@ -368,7 +368,8 @@ IF NOT EXISTS
             using (var connection = new SqlConnection(_connectionString))
             {
                 await connection.OpenAsync().ConfigureAwait(false);
-                if (!await ObjectExistsAsync(connection, name.Trim('[', ']'), "P").ConfigureAwait(false))
+                // ObjectExistsAsync qualifies the bare name with dbo itself, so a dbo-qualified name is cut to its last part.
+                if (!await ObjectExistsAsync(connection, name.Replace("[", string.Empty).Replace("]", string.Empty).Split('.').Last(), "P").ConfigureAwait(false))
                     throw new InvalidOperationException("Procedure «" + name + "» در پایگاه داده حسابداری وجود ندارد.");
                 // The timeout is at least 30 seconds. This also keeps out 0, which SqlCommand
                 // treats as no limit, and negative values, which it rejects.

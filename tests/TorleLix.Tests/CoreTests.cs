@@ -53,7 +53,7 @@ namespace TorleLix.Tests
         [InlineData("srv", "db", DatabaseAuthMode.SqlLogin, " ", false)]
         [InlineData("srv", " ", DatabaseAuthMode.WindowsIntegrated, null, false)]
         [InlineData(null, "db", DatabaseAuthMode.WindowsIntegrated, null, false)]
-        public void IsConfiguredNeedsServerDatabaseAndTheSqlUser(string server, string database, byte mode, string user, bool expected)
+        public void IsConfiguredNeedsServerDatabaseAndTheSqlUser(string? server, string database, byte mode, string? user, bool expected)
         {
             Assert.Equal(expected, new DatabaseConnectionSettings { Server = server, Database = database, AuthMode = mode, Username = user }.IsConfigured);
         }

@@ -1,0 +1,49 @@
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace TorleLix.Tray
+{
+    /// <summary>Asks for the pairing code that the panel shows.</summary>
+    internal sealed class CodeDialog : Form
+    {
+        private readonly TextBox _code = new TextBox { Width = 300, Margin = new Padding(3, 3, 3, 9), RightToLeft = RightToLeft.No };
+
+        public CodeDialog()
+        {
+            Text = "اتصال با کد";
+            RightToLeft = RightToLeft.Yes;
+            RightToLeftLayout = true;
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            MaximizeBox = false;
+            MinimizeBox = false;
+            ShowInTaskbar = false;
+            StartPosition = FormStartPosition.CenterParent;
+            AutoSize = true;
+            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            Padding = new Padding(10);
+
+            var ok = new Button { Text = "تأیید", DialogResult = DialogResult.OK, AutoSize = true, Enabled = false };
+            var cancel = new Button { Text = "انصراف", DialogResult = DialogResult.Cancel, AutoSize = true };
+            var buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };
+            buttons.Controls.Add(ok);
+            buttons.Controls.Add(cancel);
+
+            var layout = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Fill };
+            layout.Controls.Add(new Label { Text = "کد اتصالی را که پنل نشان می‌دهد وارد کنید:", AutoSize = true, Margin = new Padding(3, 3, 3, 6) });
+            layout.Controls.Add(_code);
+            layout.Controls.Add(buttons);
+            Controls.Add(layout);
+
+            AcceptButton = ok;
+            CancelButton = cancel;
+            _code.TextChanged += (s, e) => ok.Enabled = Code.Length > 0;
+            AppFont.Apply(this);
+        }
+
+        /// <summary>The code trimmed, with Persian and Arabic digits turned into Latin ones.</summary>
+        public string Code => new string(_code.Text.Trim().Select(c =>
+            c >= '۰' && c <= '۹' ? (char)('0' + (c - '۰')) :
+            c >= '٠' && c <= '٩' ? (char)('0' + (c - '٠')) : c).ToArray());
+    }
+}
