@@ -13,8 +13,10 @@ if [ -n "$missing" ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q $missing
 fi
 bash stubs/sqlserver-standin.sh
+export TORRITEC_STANDIN_RELEASES="${TMPDIR:-/tmp}/torlelix-test-releases"
 bash stubs/torritec-server-standin.sh
 trap 'bash stubs/sqlserver-standin.sh stop; kill "$(cat "${TMPDIR:-/tmp}/torritec-server-standin/pid")" 2>/dev/null || true' EXIT
 dotnet build TorleLix.slnx -nologo -v q
-TORLELIX_TEST_SQL_SERVER=127.0.0.1,14330 TORLELIX_TEST_SERVER_URL=http://127.0.0.1:5080/ DISPLAY= \
+TORLELIX_TEST_SQL_SERVER=127.0.0.1,14330 TORLELIX_TEST_SERVER_URL=http://127.0.0.1:5080/ \
+    TORLELIX_TEST_RELEASES="$TORRITEC_STANDIN_RELEASES" DISPLAY= \
     dotnet test tests/TorleLix.Tests/TorleLix.Tests.csproj --no-build -nologo

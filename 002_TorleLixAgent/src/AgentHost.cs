@@ -168,6 +168,13 @@ namespace TorleLix.Agent
             return profile;
         }
 
+        internal static SelfUpdatePayload OfferedUpdate(AgentProfileResponse profile) => new SelfUpdatePayload
+        {
+            version = profile.latestAgentVersion,
+            downloadUrl = profile.latestAgentDownloadUrl,
+            sha256 = profile.latestAgentSha256
+        };
+
         // ---------- Local supervision actions (called from the control channel) ----------
 
         public void Unpair()
@@ -338,6 +345,9 @@ namespace TorleLix.Agent
                 _state.SetProfile(profile);
                 _lastProfileUtc = now;
                 ApplyServerSettings(profile);
+                // With automatic updates on, a newer release on offer is installed without waiting for a command.
+                if (_state.Settings.AutoUpdateEnabled && _state.UpdateAvailableVersion != null)
+                    _state.RequestUpdateCheck(OfferedUpdate(profile!));
                 // Companies listed in the profile are added or updated, but none are removed here.
                 if (profile?.companies != null)
                 {

@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using TorriTec.AccountingSync.Contracts;
 using TorriTec.Observability;
 using TorleLix.Core;
 
@@ -132,12 +131,7 @@ namespace TorleLix.Agent
                     var profile = await _host.RefreshProfileAsync(cancellationToken, freshRelease: true).ConfigureAwait(false);
                     if (profile == null || _state.UpdateAvailableVersion == null)
                         return new AgentControlResponse { ok = false, message = "نسخه تازه‌تری برای نصب وجود ندارد." };
-                    _state.RequestUpdateCheck(new SelfUpdatePayload
-                    {
-                        version = profile.latestAgentVersion,
-                        downloadUrl = profile.latestAgentDownloadUrl,
-                        sha256 = profile.latestAgentSha256
-                    });
+                    _state.RequestUpdateCheck(AgentHost.OfferedUpdate(profile));
                     return new AgentControlResponse { ok = true, message = profile.latestAgentVersion };
 
                 default:

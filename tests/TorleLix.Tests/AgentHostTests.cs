@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -49,6 +50,36 @@ namespace TorleLix.Tests
             throw new TimeoutException();
         }
 
+        /// <summary>Puts a release with one file on offer at version 9.9.9 (served from the stand-in's releases folder).</summary>
+        private static async Task OfferRelease(string fileName, bool autoUpdateEnabled)
+        {
+            var releaseFile = Guid.NewGuid().ToString("N") + ".zip";
+            TestEnvironment.Package(Path.Combine(TestEnvironment.Setting("TORLELIX_TEST_RELEASES", "/tmp/torritec-server-standin/releases"), releaseFile), fileName, "9.9.9");
+            await Call(HttpMethod.Put, "admin/profile", new { latestAgentVersion = "9.9.9", releaseFile, autoUpdateEnabled });
+        }
+
+        [Fact]
+        public async Task AutomaticUpdatesInstallTheOfferedRelease()
+        {
+            var probe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "auto-update-probe.txt");
+            File.Delete(probe);
+            await OfferRelease("auto-update-probe.txt", autoUpdateEnabled: true);
+            using (var host = new AgentHost())
+            {
+                await host.PairAsync(await Code(501), CancellationToken.None);
+                host.Start();
+                try
+                {
+                    await Until(() => Task.FromResult<JToken>(File.Exists(probe) ? new JValue(true) : null));
+                }
+                finally
+                {
+                    host.Stop();
+                    await Call(HttpMethod.Put, "admin/profile", new { releaseFile = "" });
+                }
+            }
+        }
+
         [Fact]
         public async Task PairingLinksASecondCompanyAndRefusesABadCode()
         {
@@ -96,6 +127,13 @@ namespace TorleLix.Tests
                         Guid.Parse((string)x["agentKey"]) == Guid.Parse(agentKey) && (string)x["companies"][0]["databaseName"] != null));
                     Assert.Equal(3, host.State.Settings.PollWaitSeconds);
                     Assert.False(host.State.Settings.AutoUpdateEnabled);
+
+                    // The tray's «نصب» installs the release on offer even with automatic updates off.
+                    var probe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "install-probe.txt");
+                    File.Delete(probe);
+                    await OfferRelease("install-probe.txt", autoUpdateEnabled: false);
+                    Assert.True((await AgentControlClient.InstallUpdateAsync()).ok);
+                    await Until(() => Task.FromResult<JToken>(File.Exists(probe) ? new JValue(true) : null));
 
                     var status = await AgentControlClient.GetStatusAsync(5000);
                     Assert.True(status.paired);

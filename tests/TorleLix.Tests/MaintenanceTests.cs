@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -73,12 +71,8 @@ namespace TorleLix.Tests
         public async Task SelfUpdateInstallsACheckedPackage()
         {
             var package = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
-            using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
-            using (var writer = new StreamWriter(zip.CreateEntry("update-probe.txt").Open()))
-                writer.Write("9.0.0");
+            var sha = TestEnvironment.Package(package, "update-probe.txt", "9.0.0");
             var bytes = File.ReadAllBytes(package);
-            string sha;
-            using (var hash = SHA256.Create()) sha = BitConverter.ToString(hash.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
             var port = TestEnvironment.FreePort();
             using (var listener = new HttpListener())
             {

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using TorleLix.Core;
 using Xunit;
 
@@ -43,6 +45,16 @@ namespace TorleLix.Tests
             Username = Setting("TORLELIX_TEST_SQL_USER", "torlelix"),
             Password = password ?? Setting("TORLELIX_TEST_SQL_PASSWORD", "Sample#Pass1")
         };
+
+        /// <summary>A release package holding one file, written to path; answers its SHA-256.</summary>
+        public static string Package(string path, string fileName, string content)
+        {
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(zip.CreateEntry(fileName).Open()))
+                writer.Write(content);
+            using (var sha = SHA256.Create())
+                return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(path))).Replace("-", "").ToLowerInvariant();
+        }
 
         public static int FreePort()
         {
