@@ -9,19 +9,25 @@ namespace TorleLix.Tray
     {
         private readonly TextBox _code = new TextBox { Width = 300, Margin = new Padding(3, 3, 3, 9), RightToLeft = RightToLeft.No };
 
+        /// <summary>The look both dialogs share: a fixed, right-to-left box sized to its contents.</summary>
+        internal static void Prepare(Form dialog, string title)
+        {
+            dialog.Text = title;
+            dialog.RightToLeft = RightToLeft.Yes;
+            dialog.RightToLeftLayout = true;
+            dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+            dialog.MaximizeBox = false;
+            dialog.MinimizeBox = false;
+            dialog.ShowInTaskbar = false;
+            dialog.StartPosition = FormStartPosition.CenterParent;
+            dialog.AutoSize = true;
+            dialog.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            dialog.Padding = new Padding(10);
+        }
+
         public CodeDialog()
         {
-            Text = "اتصال با کد";
-            RightToLeft = RightToLeft.Yes;
-            RightToLeftLayout = true;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            Padding = new Padding(10);
+            Prepare(this, "اتصال با کد");
 
             var ok = new Button { Text = "تأیید", DialogResult = DialogResult.OK, AutoSize = true, Enabled = false };
             var cancel = new Button { Text = "انصراف", DialogResult = DialogResult.Cancel, AutoSize = true };

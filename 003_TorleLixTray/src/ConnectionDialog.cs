@@ -23,17 +23,7 @@ namespace TorleLix.Tray
         public ConnectionDialog(CompanyStatusSnapshot company)
         {
             _companyId = company.companyId;
-            Text = "تنظیم اتصال — " + TrayIcons.CompanyName(company);
-            RightToLeft = RightToLeft.Yes;
-            RightToLeftLayout = true;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            Padding = new Padding(10);
+            CodeDialog.Prepare(this, "تنظیم اتصال — " + TrayIcons.CompanyName(company));
 
             _auth.Items.AddRange(new object[] { "ورود ویندوز", "ورود SQL Server" });
             _password.UseSystemPasswordChar = true;
