@@ -385,9 +385,19 @@ namespace TorleLix.Agent
             if (now - _lastStatusReportUtc >= TimeSpan.FromSeconds(Math.Max(60, settings.StatusReportSeconds)))
             {
                 var report = _state.BuildStatusReport();
-                await _client!.ReportStatusAsync(report, cancellationToken).ConfigureAwait(false);
-                _state.MarkServerContact();
+                // Marked as sent before it goes, so a report requested meanwhile (RequestStatusReport) is not lost;
+                // a failed one stays due.
                 _lastStatusReportUtc = now;
+                try
+                {
+                    await _client!.ReportStatusAsync(report, cancellationToken).ConfigureAwait(false);
+                }
+                catch
+                {
+                    _lastStatusReportUtc = DateTime.MinValue;
+                    throw;
+                }
+                _state.MarkServerContact();
             }
 
             // TakePendingUpdate receives the current time, so an update deferred by
