@@ -184,17 +184,9 @@ namespace TorleLix.Tray
                 return;
             }
 
-            // Only a web address is handed to the shell, never a program path.
-            if (!Uri.TryCreate(response.url.Trim(), UriKind.Absolute, out var uri) ||
-                (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
-            {
-                ShowError(owner, "پیوند پنل معتبر نیست.");
-                return;
-            }
-
             try
             {
-                Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true })?.Dispose();
+                Process.Start(new ProcessStartInfo(response.url.Trim()) { UseShellExecute = true })?.Dispose();
             }
             catch (Exception exception)
             {
