@@ -214,9 +214,7 @@ namespace TorleLix.Agent
                 throw new CommandException("INVALID_PAYLOAD", "شناسه کسب‌وکار در دستور وجود ندارد.");
             }
             var payload = Payload<UpdateConnectionPayload>(command);
-            // EnsureCompany runs on the live settings object, not a clone, so an unknown company
-            // id may be added to it before any test or save.
-            var company = _state.Settings.EnsureCompany(command.companyId.Value);
+            var company = _state.Settings.FindCompany(command.companyId.Value);
             var candidate = new DatabaseConnectionSettings
             {
                 Server = payload.databaseServer,
@@ -225,7 +223,7 @@ namespace TorleLix.Agent
                     ? (byte)2
                     : (byte)1,
                 Username = payload.databaseUsername,
-                Password = payload.keepPassword ? company.Database.Password : payload.databasePassword
+                Password = payload.keepPassword ? company?.Database.Password : payload.databasePassword
             };
 
             if (!candidate.IsConfigured)
@@ -251,10 +249,10 @@ namespace TorleLix.Agent
                 };
             }
 
-            _state.UpdateConnection(company.CompanyId, candidate);
+            _state.UpdateConnection(command.companyId.Value, candidate);
             // Records the passing test right away so status reflects the new connection without
             // another check.
-            _state.RecordConnectionCheck(company.CompanyId, true, test.message);
+            _state.RecordConnectionCheck(command.companyId.Value, true, test.message);
             return new UpdateConnectionResult { ok = true, saved = true, message = "تنظیمات اتصال ذخیره شد.", test = test };
         }
 

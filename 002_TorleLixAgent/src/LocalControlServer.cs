@@ -109,8 +109,6 @@ namespace TorleLix.Agent
                     return new AgentControlResponse { ok = test.ok, message = test.message };
 
                 case AgentControlActions.SaveConnection:
-                    if (request.connection == null)
-                        return new AgentControlResponse { ok = false, message = "اتصال پایگاه داده ارسال نشده است." };
                     // Only a connection that passes its test replaces the saved one.
                     var check = await _host.TestConnectionAsync(request.companyId, request.connection).ConfigureAwait(false);
                     if (!check.ok) return new AgentControlResponse { ok = false, message = check.message };

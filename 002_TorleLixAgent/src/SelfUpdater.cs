@@ -18,9 +18,9 @@ namespace TorleLix.Agent
     {
         public static async Task TryUpdateAsync(SelfUpdatePayload payload, AgentState state, CancellationToken cancellationToken)
         {
-            if (payload == null || !AgentState.IsNewer(payload.version, ServerClient.AgentVersion))
+            if (!AgentState.IsNewer(payload.version, ServerClient.AgentVersion))
             {
-                TorriTecLog.Information("Update to {Version} skipped: not newer than {Current}", payload?.version, ServerClient.AgentVersion);
+                TorriTecLog.Information("Update to {Version} skipped: not newer than {Current}", payload.version, ServerClient.AgentVersion);
                 return;
             }
             state.SetActivity("در حال به‌روزرسانی برنامه به نسخه " + payload.version, "working");

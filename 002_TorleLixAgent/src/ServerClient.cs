@@ -58,8 +58,7 @@ namespace TorleLix.Agent
         /// <summary>The server holds the request up to waitSeconds; the client waits half a minute longer.</summary>
         public Task<AgentCommandBatch> PollCommandsAsync(int waitSeconds, CancellationToken cancellationToken)
         {
-            var wait = Math.Max(0, waitSeconds);
-            return SendAsync<AgentCommandBatch>(HttpMethod.Get, "api/agent/commands?waitSeconds=" + wait, null, TimeSpan.FromSeconds(wait + 30), cancellationToken);
+            return SendAsync<AgentCommandBatch>(HttpMethod.Get, "api/agent/commands?waitSeconds=" + waitSeconds, null, TimeSpan.FromSeconds(waitSeconds + 30), cancellationToken);
         }
 
         public Task ReportStatusAsync(AgentStatusReport report, CancellationToken cancellationToken) =>
@@ -97,7 +96,7 @@ namespace TorleLix.Agent
             catch (JsonException)
             {
             }
-            return text.Length <= 300 ? text : text.Substring(0, 300);
+            return text;
         }
 
         public void Dispose() => _http.Dispose();

@@ -26,8 +26,8 @@ namespace TorleLix.Agent
         public async Task<CheckViewsResult> RunAsync(CheckViewsPayload payload)
         {
             var result = new CheckViewsResult { checkedAtUtc = DateTime.UtcNow };
-            var kinds = payload?.kinds != null && payload.kinds.Count > 0 ? payload.kinds : new List<byte> { 1, 2 };
-            var sampleRows = payload == null || payload.sampleRows <= 0 ? 500 : Math.Min(payload.sampleRows, 5000);
+            var kinds = payload.kinds != null && payload.kinds.Count > 0 ? payload.kinds : new List<byte> { 1, 2 };
+            var sampleRows = payload.sampleRows <= 0 ? 500 : payload.sampleRows;
             using (var connection = new SqlConnection(_connectionString))
             {
                 await connection.OpenAsync().ConfigureAwait(false);

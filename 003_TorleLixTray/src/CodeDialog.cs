@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Linq;
 using System.Windows.Forms;
 
 namespace TorleLix.Tray
@@ -29,7 +28,7 @@ namespace TorleLix.Tray
         {
             Prepare(this, "اتصال با کد");
 
-            var ok = new Button { Text = "تأیید", DialogResult = DialogResult.OK, AutoSize = true, Enabled = false };
+            var ok = new Button { Text = "تأیید", DialogResult = DialogResult.OK, AutoSize = true };
             var cancel = new Button { Text = "انصراف", DialogResult = DialogResult.Cancel, AutoSize = true };
             var buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };
             buttons.Controls.Add(ok);
@@ -43,13 +42,10 @@ namespace TorleLix.Tray
 
             AcceptButton = ok;
             CancelButton = cancel;
-            _code.TextChanged += (s, e) => ok.Enabled = Code.Length > 0;
             AppFont.Apply(this);
         }
 
-        /// <summary>The code trimmed, with Persian and Arabic digits turned into Latin ones.</summary>
-        public string Code => new string(_code.Text.Trim().Select(c =>
-            c >= '۰' && c <= '۹' ? (char)('0' + (c - '۰')) :
-            c >= '٠' && c <= '٩' ? (char)('0' + (c - '٠')) : c).ToArray());
+        /// <summary>The code, trimmed.</summary>
+        public string Code => _code.Text.Trim();
     }
 }

@@ -92,12 +92,6 @@ namespace TorleLix.Tray
         private async Task RunAsync(bool save)
         {
             var candidate = Candidate();
-            if (!candidate.IsConfigured)
-            {
-                ShowResult(false, "نام سرور و پایگاه داده (و برای ورود SQL Server نام کاربری) را وارد کنید.");
-                return;
-            }
-
             _working = true;
             UpdateFields();
             ShowResult(null, save ? "در حال ذخیره…" : "در حال آزمایش اتصال…");

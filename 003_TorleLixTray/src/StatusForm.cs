@@ -34,7 +34,6 @@ namespace TorleLix.Tray
         private readonly Button _pairButton = ActionButton("اتصال با کد…");
         private readonly Button _unpairButton = ActionButton("قطع اتصال");
         private readonly Button _checkUpdateButton = ActionButton("بررسی به‌روزرسانی");
-        private readonly Button _installButton = ActionButton("نصب");
         private readonly Dictionary<int, CompanyTile> _tiles = new Dictionary<int, CompanyTile>();
         private readonly List<int> _tileOrder = new List<int>();
 
@@ -69,8 +68,7 @@ namespace TorleLix.Tray
             AddRow(details, "نسخه:", _update);
 
             var buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true };
-            buttons.Controls.AddRange(new Control[] { _pairButton, _unpairButton, _checkUpdateButton, _installButton });
-            _installButton.Visible = false;
+            buttons.Controls.AddRange(new Control[] { _pairButton, _unpairButton, _checkUpdateButton });
 
             var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, Padding = new Padding(8) };
             foreach (var size in new[] { SizeType.AutoSize, SizeType.AutoSize, SizeType.AutoSize, SizeType.Percent, SizeType.AutoSize })
@@ -79,7 +77,7 @@ namespace TorleLix.Tray
             }
             root.Controls.Add(header, 0, 0);
             root.Controls.Add(details, 0, 1);
-            root.Controls.Add(new Label { Text = "شرکت‌ها", AutoSize = true, Font = AppFont.Bold, Margin = new Padding(4, 8, 4, 4) }, 0, 2);
+            root.Controls.Add(new Label { Text = "کسب‌وکارها", AutoSize = true, Font = AppFont.Bold, Margin = new Padding(4, 8, 4, 4) }, 0, 2);
             root.Controls.Add(_companies, 0, 3);
             root.Controls.Add(buttons, 0, 4);
             Controls.Add(root);
@@ -90,7 +88,6 @@ namespace TorleLix.Tray
             _pairButton.Click += async (s, e) => await PairAsync();
             _unpairButton.Click += async (s, e) => await UnpairAsync();
             _checkUpdateButton.Click += async (s, e) => await CheckUpdateAsync();
-            _installButton.Click += async (s, e) => await InstallUpdateAsync();
             _timer.Tick += async (s, e) => await RefreshStatusAsync();
             Load += async (s, e) =>
             {
@@ -110,8 +107,8 @@ namespace TorleLix.Tray
                 if (company == null)
                 {
                     ShowError(null, status != null && status.paired
-                        ? "هنوز شرکتی به این رایانه وصل نشده است."
-                        : "این رایانه هنوز به پنل متصل نشده است. از پنجرهٔ وضعیت «اتصال با کد…» را بزنید.");
+                        ? "هنوز کسب‌وکاری به این رایانه وصل نشده است."
+                        : "این رایانه هنوز به پنل متصل نشده است. از پنجره وضعیت «اتصال با کد…» را بزنید.");
                     return;
                 }
                 OpenUrl(null, await AgentControlClient.GetPanelUrlAsync(company.companyId));
@@ -264,7 +261,7 @@ namespace TorleLix.Tray
                 {
                     label.Text = "—";
                 }
-                ShowCompanies(null, "اطلاعات شرکت‌ها پس از برقراری ارتباط با سرویس نمایش داده می‌شود.");
+                ShowCompanies(null, "اطلاعات کسب‌وکارها پس از برقراری ارتباط با سرویس نمایش داده می‌شود.");
             }
             else
             {
@@ -276,10 +273,10 @@ namespace TorleLix.Tray
                 _lastError.Text = string.IsNullOrWhiteSpace(status.lastServerError) ? "—" : Ltr(status.lastServerError);
                 _activity.Text = string.IsNullOrWhiteSpace(status.currentActivity) ? "بیکار" : status.currentActivity.Trim();
                 _commands.Text = status.commandsExecuted + " اجرا شده، " + status.commandsFailed + " ناموفق";
-                _update.Text = "نسخهٔ فعلی " + (status.serviceVersion ?? "—") +
-                    (string.IsNullOrWhiteSpace(status.updateAvailableVersion) ? string.Empty : "؛ نسخهٔ " + status.updateAvailableVersion + " آمادهٔ نصب است");
+                _update.Text = "نسخه فعلی " + (status.serviceVersion ?? "—") +
+                    (string.IsNullOrWhiteSpace(status.updateAvailableVersion) ? string.Empty : "؛ نسخه " + status.updateAvailableVersion + " آماده نصب است");
                 ShowCompanies(status.companies, status.paired
-                    ? "شرکتی به این رایانه وصل نشده است."
+                    ? "کسب‌وکاری به این رایانه وصل نشده است."
                     : "این رایانه هنوز به پنل متصل نشده است. «اتصال با کد…» را بزنید و کدی را که پنل نشان می‌دهد وارد کنید.");
             }
             UpdateButtons();
@@ -327,8 +324,6 @@ namespace TorleLix.Tray
             _pairButton.Enabled = reachable && !_working;
             _unpairButton.Enabled = paired && !_working;
             _checkUpdateButton.Enabled = paired && !_working;
-            _installButton.Visible = paired && !string.IsNullOrWhiteSpace(_status.updateAvailableVersion);
-            _installButton.Enabled = !_working;
             foreach (var tile in _tiles.Values)
             {
                 tile.Enable(!_working);
@@ -381,7 +376,7 @@ namespace TorleLix.Tray
             string code;
             using (var dialog = new CodeDialog())
             {
-                if (dialog.ShowDialog(this) != DialogResult.OK || dialog.Code.Length == 0)
+                if (dialog.ShowDialog(this) != DialogResult.OK)
                 {
                     return;
                 }
@@ -428,7 +423,7 @@ namespace TorleLix.Tray
             }
             if (string.IsNullOrWhiteSpace(_status?.updateAvailableVersion))
             {
-                Inform(this, "نسخهٔ تازه‌ای در دسترس نیست.");
+                Inform(this, "نسخه تازه‌ای در دسترس نیست.");
                 return;
             }
             await InstallUpdateAsync();
@@ -437,7 +432,7 @@ namespace TorleLix.Tray
         private async Task InstallUpdateAsync()
         {
             var version = _status?.updateAvailableVersion;
-            if (!Confirm(this, "نسخهٔ " + version + " آمادهٔ نصب است. اکنون نصب شود؟\nسرویس در حین نصب چند لحظه در دسترس نخواهد بود."))
+            if (!Confirm(this, "نسخه " + version + " آماده نصب است. اکنون نصب شود؟\nسرویس در حین نصب چند لحظه در دسترس نخواهد بود."))
             {
                 return;
             }
@@ -445,7 +440,7 @@ namespace TorleLix.Tray
             var response = await CallAsync(AgentControlClient.InstallUpdateAsync);
             if (response != null)
             {
-                Inform(this, string.IsNullOrWhiteSpace(response.message) ? "نصب به‌روزرسانی آغاز شد." : response.message);
+                Inform(this, "نصب به‌روزرسانی آغاز شد.");
             }
         }
 

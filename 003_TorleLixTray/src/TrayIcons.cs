@@ -40,14 +40,13 @@ namespace TorleLix.Tray
 
         public static Icon Get(Badge badge, int frame = 0)
         {
-            frame = badge == Badge.Busy ? ((frame % BusyFrames) + BusyFrames) % BusyFrames : 0;
+            frame = badge == Badge.Busy ? frame % BusyFrames : 0;
             var key = (int)badge * BusyFrames + frame;
             lock (_cache)
             {
                 if (!_cache.TryGetValue(key, out var icon))
                 {
-                    var size = SystemInformation.SmallIconSize.Width;
-                    using (var bitmap = Render(badge, frame, size >= 16 && size <= 64 ? size : 16))
+                    using (var bitmap = Render(badge, frame, SystemInformation.SmallIconSize.Width))
                     {
                         icon = ToIcon(bitmap);
                     }
@@ -59,7 +58,6 @@ namespace TorleLix.Tray
 
         public static Bitmap Render(Badge badge, int frame, int size)
         {
-            size = Math.Max(size, 8);
             var bitmap = new Bitmap(size, size, PixelFormat.Format32bppArgb);
             using (var g = Graphics.FromImage(bitmap))
             {
@@ -82,7 +80,7 @@ namespace TorleLix.Tray
                         Triangle(g);
                         break;
                     case Badge.Busy:
-                        Spinner(g, ((frame % BusyFrames) + BusyFrames) % BusyFrames);
+                        Spinner(g, frame);
                         break;
                     default:
                         Disc(g, Color.FromArgb(128, 134, 142));
@@ -141,7 +139,7 @@ namespace TorleLix.Tray
             {
                 return company.displayName.Trim();
             }
-            return string.IsNullOrWhiteSpace(company.companyName) ? "شرکت " + company.companyId : company.companyName.Trim();
+            return string.IsNullOrWhiteSpace(company.companyName) ? "کسب‌وکار " + company.companyId : company.companyName.Trim();
         }
 
         public static void Dispose()

@@ -62,7 +62,7 @@ namespace TorleLix.Core
         public CompanySettings Clone()
         {
             var copy = (CompanySettings)MemberwiseClone();
-            copy.Database = (Database ?? new DatabaseConnectionSettings()).Clone();
+            copy.Database = Database.Clone();
             return copy;
         }
     }

@@ -34,11 +34,8 @@ namespace TorleLix.Core
         {
             var path = SettingsPath;
             var settings = File.Exists(path)
-                ? JsonConvert.DeserializeObject<AgentSettings>(File.ReadAllText(path, Encoding.UTF8)) ?? new AgentSettings()
+                ? JsonConvert.DeserializeObject<AgentSettings>(File.ReadAllText(path, Encoding.UTF8))
                 : new AgentSettings();
-            settings.Companies.RemoveAll(x => x == null);
-            foreach (var company in settings.Companies)
-                company.Database = company.Database ?? new DatabaseConnectionSettings();
             if (string.IsNullOrWhiteSpace(settings.InstallationId))
             {
                 // A new installation keeps the same id from its first start on.

@@ -201,11 +201,6 @@ public sealed class Hub(string panelBaseUrl, string releasesFolder)
         lock (_gate) return new JsonArray(_status.Select(s => (JsonNode)s.DeepClone()).ToArray());
     }
 
-    public object Agents()
-    {
-        lock (_gate) return _agents.Select(a => new { a.AgentKey, a.Token, a.Revoked, Companies = a.Companies.ToList() }).ToList();
-    }
-
     public bool Revoke(string? agentKey)
     {
         lock (_gate)

@@ -112,8 +112,6 @@ app.MapGet("/admin/results/{commandKey}", (string commandKey) =>
 
 app.MapGet("/admin/status", () => Results.Json(hub.StatusReports()));
 
-app.MapGet("/admin/agents", () => Results.Json(hub.Agents()));
-
 app.MapPut("/admin/profile", async (HttpRequest r) =>
 {
     var body = await Body<ProfileUpdate>(r);

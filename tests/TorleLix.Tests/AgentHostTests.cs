@@ -50,33 +50,49 @@ namespace TorleLix.Tests
             throw new TimeoutException();
         }
 
-        /// <summary>Puts a release with one file on offer at version 9.9.9 (served from the stand-in's releases folder).</summary>
-        private static async Task OfferRelease(string fileName, bool autoUpdateEnabled)
+        /// <summary>Puts a release on offer at version 9.9.9 (served from the stand-in's releases folder); answers its file.</summary>
+        private static async Task<string> OfferRelease(bool autoUpdateEnabled)
         {
             var releaseFile = Guid.NewGuid().ToString("N") + ".zip";
-            TestEnvironment.Package(Path.Combine(TestEnvironment.Setting("TORLELIX_TEST_RELEASES", "/tmp/torritec-server-standin/releases"), releaseFile), fileName, "9.9.9");
+            var path = Path.Combine(TestEnvironment.Releases, releaseFile);
+            TestEnvironment.Package(path, "release-probe.txt", "9.9.9");
             await Call(HttpMethod.Put, "admin/profile", new { latestAgentVersion = "9.9.9", releaseFile, autoUpdateEnabled });
+            return path;
         }
 
         [Fact]
-        public async Task AutomaticUpdatesInstallTheOfferedRelease()
+        public async Task AutomaticUpdatesAskForTheOfferedRelease()
         {
-            var probe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "auto-update-probe.txt");
-            File.Delete(probe);
-            await OfferRelease("auto-update-probe.txt", autoUpdateEnabled: true);
+            // The file changes once on offer, so its SHA-256 no longer fits: the update is tried, refused and kept
+            // for a later try, and nothing is installed (MaintenanceTests installs one).
+            File.WriteAllText(await OfferRelease(autoUpdateEnabled: true), "changed");
             using (var host = new AgentHost())
             {
                 await host.PairAsync(await Code(501), CancellationToken.None);
                 host.Start();
                 try
                 {
-                    await Until(() => Task.FromResult<JToken>(File.Exists(probe) ? new JValue(true) : null));
+                    await Until(() => Task.FromResult<JToken>(host.State.PendingUpdate?.version == "9.9.9" ? new JValue(true) : null));
                 }
                 finally
                 {
                     host.Stop();
                     await Call(HttpMethod.Put, "admin/profile", new { releaseFile = "" });
                 }
+            }
+        }
+
+        [Fact]
+        public async Task InstallUpdateAsksForTheOfferedReleaseWithAutomaticUpdatesOff()
+        {
+            using (var host = new AgentHost())
+            {
+                await host.PairAsync(await Code(601), CancellationToken.None);
+                await OfferRelease(autoUpdateEnabled: false);
+                // The tray's «بررسی به‌روزرسانی» ends in this action.
+                var install = await new LocalControlServer(host.State, host).HandleAsync(new AgentControlRequest { action = AgentControlActions.InstallUpdate }, CancellationToken.None);
+                Assert.True(install.ok, install.message);
+                Assert.Equal("9.9.9", host.State.PendingUpdate.version);
             }
         }
 
@@ -127,13 +143,6 @@ namespace TorleLix.Tests
                         Guid.Parse((string)x["agentKey"]) == Guid.Parse(agentKey) && (string)x["companies"][0]["databaseName"] != null));
                     Assert.Equal(3, host.State.Settings.PollWaitSeconds);
                     Assert.False(host.State.Settings.AutoUpdateEnabled);
-
-                    // The tray's «نصب» installs the release on offer even with automatic updates off.
-                    var probe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "install-probe.txt");
-                    File.Delete(probe);
-                    await OfferRelease("install-probe.txt", autoUpdateEnabled: false);
-                    Assert.True((await AgentControlClient.InstallUpdateAsync()).ok);
-                    await Until(() => Task.FromResult<JToken>(File.Exists(probe) ? new JValue(true) : null));
 
                     var status = await AgentControlClient.GetStatusAsync(5000);
                     Assert.True(status.paired);

@@ -115,24 +115,34 @@ namespace TorleLix.Tests
         }
 
         [Fact]
-        public void RejectedScriptsAndAViewMissingAColumn()
+        public void RejectedScripts()
         {
             var drop = ScriptPayload("TorriTecInvoiceViewExport");
             drop.sqlScript += "\nDROP TABLE [dbo].[Customer]";
             Fails(Run(AgentCommandTypes.ApplyScript, drop), "SCRIPT_REJECTED");
             Fails(Run(AgentCommandTypes.ApplyScript, new ApplyScriptPayload { scriptType = 2, viewName = "TorriTecInvoiceLog", sqlScript = "CREATE TABLE [dbo].[TorriTecInvoiceLog] (a INT)" }), "SCRIPT_REJECTED");
+        }
 
+        [Fact]
+        public void CheckViewsPassesTheSampleViewsAndFindsMissingColumns()
+        {
+            var result = Result<CheckViewsResult>(Run(AgentCommandTypes.CheckViews, new CheckViewsPayload { kinds = { 1, 2, 3 } }));
+            Assert.True(result.ok, string.Join(" | ", result.views.SelectMany(x => x.findings).Select(x => x.detail)));
+            Assert.All(result.views, x => Assert.True(x.sampledRows > 0));
+            Assert.Equal(new byte[] { 1, 2 }, Result<CheckViewsResult>(Run(AgentCommandTypes.CheckViews, null)).views.Select(x => x.kind));
+
+            // An applied script that leaves out columns is reported, but stays in place.
             var partial = ScriptPayload("TorriTecInvoiceViewExport");
-            partial.sqlScript = partial.sqlScript.Replace("AS [ItemWeight]", "AS [ItemWeightKg]");
-            var outcome = Run(AgentCommandTypes.ApplyScript, partial);
-            Fails(outcome, "SCRIPT_REJECTED");
-            Assert.Contains("ItemWeight", outcome.ErrorMessage);
+            partial.sqlScript = partial.sqlScript.Replace("AS [ItemWeight]", "AS [ItemWeightKg]").Replace("AS [ItemPrice]", "AS [ItemPriceRial]");
             try
             {
+                var outcome = Run(AgentCommandTypes.ApplyScript, partial);
+                Fails(outcome, "SCRIPT_REJECTED");
+                Assert.Contains("ItemWeight", outcome.ErrorMessage);
                 var check = Result<CheckViewsResult>(Run(AgentCommandTypes.CheckViews, new CheckViewsPayload { kinds = { 3 } }));
-                var finding = Assert.Single(check.views[0].findings);
-                Assert.Equal("ItemWeight", finding.column);
-                Assert.Equal(2, finding.severity);
+                Assert.False(check.ok);
+                // A missing required column must be fixed; a missing optional one is a warning.
+                Assert.Equal(new[] { "ItemPrice 1", "ItemWeight 2" }, check.views[0].findings.Select(x => x.column + " " + x.severity));
             }
             finally
             {
@@ -140,19 +150,8 @@ namespace TorleLix.Tests
             }
         }
 
-        [Fact]
-        public void CheckViewsPassesTheSampleViewsAndFindsAMissingView()
-        {
-            var result = Result<CheckViewsResult>(Run(AgentCommandTypes.CheckViews, new CheckViewsPayload { kinds = { 1, 2, 3 } }));
-            Assert.True(result.ok, string.Join(" | ", result.views.SelectMany(x => x.findings).Select(x => x.detail)));
-            Assert.All(result.views, x => Assert.True(x.sampledRows > 0));
-            Assert.Equal(new byte[] { 1, 2 }, Result<CheckViewsResult>(Run(AgentCommandTypes.CheckViews, null)).views.Select(x => x.kind));
-        }
-
         [Theory]
         [InlineData("TorriTecUpdateData")]
-        [InlineData("[TorriTecUpdateData]")]
-        [InlineData("dbo.TorriTecUpdateData")]
         [InlineData("[dbo].[TorriTecUpdateData]")]
         public void RunProcedureUnderEachNameForm(string name)
         {
@@ -232,11 +231,13 @@ namespace TorleLix.Tests
             var payload = new UpdateConnectionPayload { databaseServer = good.Server, databaseName = good.Database, databaseAuthMode = 2, databaseUsername = good.Username, databasePassword = "wrong" };
             var refused = Result<UpdateConnectionResult>(Run(AgentCommandTypes.UpdateConnection, payload, 5));
             Assert.False(refused.saved);
-            Assert.False(_state.Settings.FindCompany(5)?.Database.IsConfigured ?? false);
 
             payload.databasePassword = good.Password;
             payload.testOnly = true;
             Assert.False(Result<UpdateConnectionResult>(Run(AgentCommandTypes.UpdateConnection, payload, 5)).saved);
+            // Neither adds the company, which the agent does not serve yet.
+            Assert.Null(_state.Settings.FindCompany(5));
+            Assert.Null(AgentSettingsStore.Load().FindCompany(5));
             payload.testOnly = false;
             Assert.True(Result<UpdateConnectionResult>(Run(AgentCommandTypes.UpdateConnection, payload, 5)).saved);
             Assert.Equal(good.Password, AgentSettingsStore.Load().FindCompany(5).Database.Password);

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -24,6 +23,8 @@ namespace TorleLix.Tests
             TestEnvironment.Prepare();
             _state = new AgentState(new AgentSettings());
             _executor = new CommandExecutor(_state);
+            // The restart request outlives a test, so each restart check starts from none.
+            ((EventWaitHandle)Program.RestartRequested).Reset();
         }
 
         private JToken Run(string type, object payload)
@@ -70,39 +71,24 @@ namespace TorleLix.Tests
         [Fact]
         public async Task SelfUpdateInstallsACheckedPackage()
         {
-            var package = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
-            var sha = TestEnvironment.Package(package, "update-probe.txt", "9.0.0");
-            var bytes = File.ReadAllBytes(package);
-            var port = TestEnvironment.FreePort();
-            using (var listener = new HttpListener())
-            {
-                listener.Prefixes.Add("http://localhost:" + port + "/");
-                listener.Start();
-                _ = Task.Run(async () =>
-                {
-                    while (listener.IsListening)
-                    {
-                        var context = await listener.GetContextAsync();
-                        await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
-                        context.Response.Close();
-                    }
-                });
-                var url = "http://localhost:" + port + "/agent.zip";
+            var file = Guid.NewGuid().ToString("N") + ".zip";
+            var sha = TestEnvironment.Package(Path.Combine(TestEnvironment.Releases, file), "update-probe.txt", "9.0.0");
+            var url = TestEnvironment.ServerUrl + "releases/" + file;
 
-                Run(AgentCommandTypes.SelfUpdate, new SelfUpdatePayload { version = "9.0.0", downloadUrl = url, sha256 = "00" });
-                var pending = _state.TakePendingUpdate(DateTime.UtcNow);
-                Assert.Equal("9.0.0", pending.version);
-                await Assert.ThrowsAsync<InvalidDataException>(() => SelfUpdater.TryUpdateAsync(pending, _state, CancellationToken.None));
+            Run(AgentCommandTypes.SelfUpdate, new SelfUpdatePayload { version = "9.0.0", downloadUrl = url, sha256 = "00" });
+            var pending = _state.TakePendingUpdate(DateTime.UtcNow);
+            Assert.Equal("9.0.0", pending.version);
+            await Assert.ThrowsAsync<InvalidDataException>(() => SelfUpdater.TryUpdateAsync(pending, _state, CancellationToken.None));
 
-                var target = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update-probe.txt");
-                File.WriteAllText(target, "old");
-                await SelfUpdater.TryUpdateAsync(new SelfUpdatePayload { version = ServerClient.AgentVersion, downloadUrl = url, sha256 = sha }, _state, CancellationToken.None);
-                Assert.Equal("old", File.ReadAllText(target));
-                await SelfUpdater.TryUpdateAsync(new SelfUpdatePayload { version = "9.0.0", downloadUrl = url, sha256 = sha.ToUpperInvariant() }, _state, CancellationToken.None);
-                Assert.Equal("9.0.0", File.ReadAllText(target));
-                Assert.Equal("old", File.ReadAllText(target + ".old"));
-                Assert.True(Program.RestartRequested.WaitOne(0));
-            }
+            var target = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update-probe.txt");
+            File.WriteAllText(target, "old");
+            await SelfUpdater.TryUpdateAsync(new SelfUpdatePayload { version = ServerClient.AgentVersion, downloadUrl = url, sha256 = sha }, _state, CancellationToken.None);
+            Assert.Equal("old", File.ReadAllText(target));
+            Assert.False(Program.RestartRequested.WaitOne(0));
+            await SelfUpdater.TryUpdateAsync(new SelfUpdatePayload { version = "9.0.0", downloadUrl = url, sha256 = sha.ToUpperInvariant() }, _state, CancellationToken.None);
+            Assert.Equal("9.0.0", File.ReadAllText(target));
+            Assert.Equal("old", File.ReadAllText(target + ".old"));
+            Assert.True(Program.RestartRequested.WaitOne(0));
         }
     }
 }

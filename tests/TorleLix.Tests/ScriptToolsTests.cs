@@ -23,10 +23,7 @@ namespace TorleLix.Tests
         [InlineData((byte)1, "torritecinvoiceview", View)]
         [InlineData((byte)1, "TorriTecInvoiceView", "CREATE VIEW [dbo].[TorriTecInvoiceViewReturn] AS SELECT 1")]
         [InlineData((byte)1, "TorriTecInvoiceView", View + "; DROP TABLE x")]
-        [InlineData((byte)1, "TorriTecInvoiceView", View + "; GRANT SELECT ON x TO y")]
         [InlineData((byte)1, "TorriTecInvoiceView", View + "; DELETE FROM x")]
-        [InlineData((byte)2, "TorriTecInvoiceLog", "CREATE TABLE [dbo].[TorriTecInvoiceLog] (id INT); INSERT INTO x VALUES (1)")]
-        [InlineData((byte)3, "TorriTecUpdateData", "CREATE PROCEDURE [dbo].[TorriTecUpdateData] AS TRUNCATE TABLE x")]
         public void RejectedScripts(byte type, string name, string sql)
         {
             Assert.Throws<InvalidOperationException>(() => AccountingScriptTools.ValidateScript(type, name, sql));

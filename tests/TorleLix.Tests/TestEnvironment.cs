@@ -37,6 +37,9 @@ namespace TorleLix.Tests
 
         public static string ServerUrl => Setting("TORLELIX_TEST_SERVER_URL", "http://localhost:5080/");
 
+        /// <summary>The folder the TorriTec server stand-in serves at /releases.</summary>
+        public static string Releases => Setting("TORLELIX_TEST_RELEASES", "/tmp/torritec-server-standin/releases");
+
         public static DatabaseConnectionSettings Database(string password = null) => new DatabaseConnectionSettings
         {
             Server = Setting("TORLELIX_TEST_SQL_SERVER", "localhost,14330"),

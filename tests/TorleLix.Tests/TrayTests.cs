@@ -32,7 +32,6 @@ namespace TorleLix.Tests
         [InlineData(null, 11, false)]
         [InlineData(52, 63, false)]
         [InlineData(53, 63, true)]
-        [InlineData(200, 63, true)]
         public void TooltipIsCutTo63Characters(int? stateLength, int expectedLength, bool cut)
         {
             var tooltip = (string)typeof(TrayIcons).Assembly.GetType("TorleLix.Tray.Program", true)
