@@ -108,9 +108,9 @@ namespace TorriTec.AccountingSync.Contracts
         {
             var escapedName = Regex.Escape(objectName ?? string.Empty);
             // Accepts Name, [Name], dbo.Name or [dbo].[Name] with spaces around the dot; the
-            // lookahead needs whitespace or the end next, so a longer name such as
-            // TorriTecInvoiceViewReturn never matches as TorriTecInvoiceView.
-            return "(?:(?:\\[dbo\\]|dbo)\\s*\\.\\s*)?(?:\\[" + escapedName + "\\]|" + escapedName + ")(?=\\s|$)";
+            // lookahead needs whitespace, an opening parenthesis or the end next, so a longer name
+            // such as TorriTecInvoiceViewReturn never matches as TorriTecInvoiceView.
+            return "(?:(?:\\[dbo\\]|dbo)\\s*\\.\\s*)?(?:\\[" + escapedName + "\\]|" + escapedName + ")(?=[\\s(]|$)";
         }
 
         public static void ValidateScript(byte scriptType, string objectName, string sqlScript)
@@ -154,7 +154,9 @@ namespace TorriTec.AccountingSync.Contracts
             if (Regex.IsMatch(noComments, @"\b(?:DROP|TRUNCATE|INSERT|UPDATE|DELETE|MERGE|EXEC(?:UTE)?|CREATE\s+TABLE|ALTER\s+TABLE|GRANT|REVOKE|DENY)\b",
                 RegexOptions.IgnoreCase))
                 throw new InvalidOperationException("اسکریپت View شامل دستور غیرمجاز است.");
-            var match = Regex.Match(sql ?? string.Empty,
+            // The header is looked for with each comment blanked to spaces of its length, so a
+            // header inside a comment is skipped and the index still fits the sent script.
+            var match = Regex.Match(CommentPattern.Replace(sql ?? string.Empty, x => new string(' ', x.Length)),
                 @"\b(?:CREATE\s+(?:OR\s+ALTER\s+)?|ALTER\s+)VIEW\s+" + BuildQualifiedObjectPattern(viewName),
                 RegexOptions.IgnoreCase);
             if (!match.Success)
@@ -175,7 +177,7 @@ namespace TorriTec.AccountingSync.Contracts
         public static string BuildExecutableProcedureScript(string sql, string procedureName, bool exists)
         {
             EnsureExpectedObjectName(procedureName, 3);
-            var match = Regex.Match(sql ?? string.Empty,
+            var match = Regex.Match(CommentPattern.Replace(sql ?? string.Empty, x => new string(' ', x.Length)),
                 @"\b(?:CREATE\s+(?:OR\s+ALTER\s+)?|ALTER\s+)PROCEDURE\s+" + BuildQualifiedObjectPattern(procedureName),
                 RegexOptions.IgnoreCase);
             if (!match.Success)

@@ -533,6 +533,7 @@ IF NOT EXISTS
         {
             var result = new ListInvoiceLogsResult();
             byte kind = payload == null ? (byte)1 : payload.kind;
+            payload = payload ?? new ListInvoiceLogsPayload();
             using (var connection = new SqlConnection(_connectionString))
             {
                 await connection.OpenAsync().ConfigureAwait(false);

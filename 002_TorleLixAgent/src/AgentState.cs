@@ -362,8 +362,9 @@ namespace TorleLix.Agent
             {
                 return false;
             }
-            // Compare the numeric core only so "2.0.1-rc.1+sha.x" and plain "9" parse safely.
-            string Core(string value) => value.Split('-', '+')[0];
+            // Compare the numeric core only so "2.0.1-rc.1+sha.x" parses, and give a plain "9" the
+            // minor part that Version.TryParse needs.
+            string Core(string value) { var core = value.Split('-', '+')[0]; return core.Contains(".") ? core : core + ".0"; }
             if (Version.TryParse(Core(candidate), out var candidateVersion) &&
                 Version.TryParse(Core(current ?? "0.0"), out var currentVersion))
             {

@@ -207,6 +207,7 @@ namespace TorleLix.Tests
             Assert.Equal("TAX-1", log.TaxId);
             Assert.True(log.IsSuccess);
             Assert.Contains(Result<ListInvoiceLogsResult>(Run(AgentCommandTypes.ListInvoiceLogs, new ListInvoiceLogsPayload { take = 5 })).logs, x => x.LogId == log.LogId);
+            Assert.Contains(new AccountingDatabase(TestEnvironment.Database()).ListInvoiceLogsAsync(null).Result.logs, x => x.LogId == log.LogId);
         }
 
         [Fact]

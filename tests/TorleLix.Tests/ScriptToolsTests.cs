@@ -13,6 +13,7 @@ namespace TorleLix.Tests
         [InlineData((byte)0, "TorriTecInvoiceViewReturn", "-- header\nALTER VIEW dbo . TorriTecInvoiceViewReturn AS SELECT 1 AS x -- DROP in a comment")]
         [InlineData((byte)3, "TorriTecUpdateData", "CREATE OR ALTER PROCEDURE [dbo].[TorriTecUpdateData] AS BEGIN UPDATE t SET a = 1; EXEC x; END")]
         [InlineData((byte)2, "TorriTecInvoiceLog", "CREATE TABLE [dbo].[TorriTecInvoiceLog] (id INT)")]
+        [InlineData((byte)2, "TorriTecInvoiceLog", "CREATE TABLE [dbo].[TorriTecInvoiceLog](id INT)")]
         public void AcceptedScripts(byte type, string name, string sql)
         {
             AccountingScriptTools.ValidateScript(type, name, sql);
