@@ -34,7 +34,8 @@ if [ ! -x /usr/lib/postgresql/15/bin/postgres ]; then
     apt-get update -q
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q postgresql-15 postgresql-contrib
 fi
-pg_lsclusters -h | grep -q '^15 *main .*online' || pg_ctlcluster 15 main start
+# A socket lock left by a server that was killed, not stopped, would keep PostgreSQL from starting.
+pg_lsclusters -h | grep -q '^15 *main .*online' || { rm -f /var/run/postgresql/.s.PGSQL.5432.lock; pg_ctlcluster 15 main start; }
 for _ in $(seq 60); do pg_isready -q && break; sleep 0.5; done
 
 # The stand-in connects over the local socket as the role named like this user (peer authentication).

@@ -185,7 +185,7 @@ namespace TorleLix.Tests
         }
 
         [Fact]
-        public void InvoiceLogsAreWrittenOnceUpdatedListedAndExcludeRegisteredInvoices()
+        public async Task InvoiceLogsAreWrittenOnceUpdatedListedAndExcludeRegisteredInvoices()
         {
             var entry = new WriteInvoiceLogEntry { internalInvoiceId = 1002, isSuccess = true, torriTecId = 77, message = "ثبت شد" };
             var written = Result<WriteInvoiceLogsResult>(Run(AgentCommandTypes.WriteInvoiceLogs, new WriteInvoiceLogsPayload { entries = { entry } }));
@@ -207,7 +207,7 @@ namespace TorleLix.Tests
             Assert.Equal("TAX-1", log.TaxId);
             Assert.True(log.IsSuccess);
             Assert.Contains(Result<ListInvoiceLogsResult>(Run(AgentCommandTypes.ListInvoiceLogs, new ListInvoiceLogsPayload { take = 5 })).logs, x => x.LogId == log.LogId);
-            Assert.Contains(new AccountingDatabase(TestEnvironment.Database()).ListInvoiceLogsAsync(null).Result.logs, x => x.LogId == log.LogId);
+            Assert.Contains((await new AccountingDatabase(TestEnvironment.Database()).ListInvoiceLogsAsync(null)).logs, x => x.LogId == log.LogId);
         }
 
         [Fact]
