@@ -31,8 +31,8 @@ internal static class ShotIcons
         string[] single = { "Unknown", "Offline", "Warning", "Online" };
         // Columns cover the wider of the single-badge row and the 12 spinner frames, at 112px each
         // plus 10px margins: 12 columns give 112*12+20 = 1364px.
-        int cell = Math.Max(single.Length, 12);
-        int totalWidth = 112 * cell + 20;
+        int columns = Math.Max(single.Length, 12);
+        int totalWidth = 112 * columns + 20;
         using (Bitmap bmp = new Bitmap(totalWidth, 396, PixelFormat.Format32bppArgb))
         using (Graphics g = Graphics.FromImage(bmp))
         {
@@ -43,11 +43,11 @@ internal static class ShotIcons
                 {
                     object badge = Enum.Parse(badgeType, single[i]);
                     // Render is invoked as (badge, frame, size); single-frame badges pass frame 0.
-                    using (Bitmap b24 = (Bitmap)render.Invoke(null, new[] { badge, (object)0, (object)96 }))
+                    using (Bitmap b96 = (Bitmap)render.Invoke(null, new[] { badge, 0, 96 }))
                     {
                         // Large renders are drawn unscaled, so row one only fits if Render returns
                         // 96px or less.
-                        g.DrawImage(b24, 10 + i * 112 + 8, 10);
+                        g.DrawImage(b96, 10 + i * 112 + 8, 10);
                     }
                     g.DrawString(single[i], f, Brushes.Black, 10 + i * 112 + 8, 108);
                 }
@@ -59,7 +59,7 @@ internal static class ShotIcons
                 for (int i = 0; i < single.Length; i++)
                 {
                     object badge = Enum.Parse(badgeType, single[i]);
-                    using (Bitmap b16 = (Bitmap)render.Invoke(null, new[] { badge, (object)0, (object)16 }))
+                    using (Bitmap b16 = (Bitmap)render.Invoke(null, new[] { badge, 0, 16 }))
                     {
                         g.DrawImage(b16, new Rectangle(10 + i * 112 + 8, 132, 96, 96));
                     }
@@ -70,7 +70,7 @@ internal static class ShotIcons
                 // All 12 spinner frames at 16px, laid out as a filmstrip.
                 for (int frame = 0; frame < 12; frame++)
                 {
-                    using (Bitmap b16 = (Bitmap)render.Invoke(null, new[] { busy, (object)frame, (object)16 }))
+                    using (Bitmap b16 = (Bitmap)render.Invoke(null, new[] { busy, frame, 16 }))
                     {
                         g.DrawImage(b16, new Rectangle(10 + frame * 112 + 8, 254, 96, 96));
                     }
@@ -80,13 +80,13 @@ internal static class ShotIcons
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 // Columns 4 and 5 are free in the top row because only four single badges precede
                 // them.
-                using (Bitmap b24 = (Bitmap)render.Invoke(null, new[] { busy, (object)2, (object)96 }))
+                using (Bitmap b96 = (Bitmap)render.Invoke(null, new[] { busy, 2, 96 }))
                 {
-                    g.DrawImage(b24, 10 + 4 * 112 + 8, 10);
+                    g.DrawImage(b96, 10 + 4 * 112 + 8, 10);
                 }
-                using (Bitmap b24 = (Bitmap)render.Invoke(null, new[] { busy, (object)5, (object)96 }))
+                using (Bitmap b96 = (Bitmap)render.Invoke(null, new[] { busy, 5, 96 }))
                 {
-                    g.DrawImage(b24, 10 + 5 * 112 + 8, 10);
+                    g.DrawImage(b96, 10 + 5 * 112 + 8, 10);
                 }
                 g.DrawString("Busy @96", f, Brushes.Black, 10 + 4 * 112 + 8, 108);
             }
