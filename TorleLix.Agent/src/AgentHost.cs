@@ -420,7 +420,7 @@ namespace TorleLix.Agent
                         return;
                     }
                     TorriTecLog.Error(ex, "Self-update to {Version} failed {Attempts} times; waiting for the server to offer it again",
-                        pending.version, 4);
+                        pending.version, AgentState.MaxUpdateRetries + 1);
                 }
             }
         }

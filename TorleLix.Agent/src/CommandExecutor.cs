@@ -219,9 +219,9 @@ namespace TorleLix.Agent
             {
                 Server = payload.databaseServer,
                 Database = payload.databaseName,
-                AuthMode = payload.databaseAuthMode == 2
-                    ? (byte)2
-                    : (byte)1,
+                AuthMode = payload.databaseAuthMode == DatabaseAuthMode.SqlLogin
+                    ? DatabaseAuthMode.SqlLogin
+                    : DatabaseAuthMode.WindowsIntegrated,
                 Username = payload.databaseUsername,
                 Password = payload.keepPassword ? company?.Database.Password : payload.databasePassword
             };

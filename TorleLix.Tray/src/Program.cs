@@ -130,7 +130,7 @@ namespace TorleLix.Tray
             _animationTimer.Tick += (s, e) =>
             {
                 // The frame wraps from 11 back to 0, so there are 12 busy frames in all.
-                _frame = (_frame + 1) % 12;
+                _frame = (_frame + 1) % TrayIcons.BusyFrames;
                 _notifyIcon.Icon = TrayIcons.Get(TrayIcons.Badge.Busy, _frame);
             };
         }
